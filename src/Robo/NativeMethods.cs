@@ -9,6 +9,7 @@ namespace Robo;
 /// </summary>
 internal static class NativeMethods
 {
+    internal const uint INPUT_MOUSE = 0;
     internal const uint INPUT_KEYBOARD = 1;
     internal const uint KEYEVENTF_KEYUP = 0x0002;
     internal const uint KEYEVENTF_EXTENDEDKEY = 0x0001;

@@ -15,9 +15,7 @@ static class Program
         // physical pixels on mixed-DPI setups. The result is ignored; the call fails if awareness
         // was already fixed for the process.
         NativeMethods.SetProcessDpiAwarenessContext(NativeMethods.DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2);
-        // Keeps Windows Forms in the same per-monitor mode; it has to run before any form or
-        // control is created.
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+        // Windows Forms takes the same per-monitor mode from the DpiAwareness key in App.config.
 
         // Copied to a list so flags can be removed from any position before the command is read.
         // List.Remove drops only the first match, and || skips the -d check once --debug is found,

@@ -25,10 +25,10 @@ static class BrowserDefault
                 HandleCurrent();
                 break;
             case "set":
-                HandleSet(args[1..]);
+                HandleSet(args.Skip(1).ToArray());
                 break;
             case "toggle":
-                HandleToggle(args[1..]);
+                HandleToggle(args.Skip(1).ToArray());
                 break;
             default:
                 Console.Error.WriteLine($"Unknown browser-default subcommand: {args[0]}");

@@ -54,6 +54,8 @@ internal static class KeyMap
         ["win"] = 0x5B, ["lwin"] = 0x5B, ["super"] = 0x5B,
     };
 
+    internal const ushort VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_ALT = 0x12, VK_LWIN = 0x5B;
+
     // Virtual keys that need the extended-key flag
     internal static readonly HashSet<ushort> ExtendedKeys = new()
     {

@@ -32,35 +32,35 @@ public class CommandLineTests : IDisposable
     [Fact]
     public void SettingsAreSetReadListedAndRemoved()
     {
-        Assert.Equal((0, "No settings configured.\n"), Output(user.Robo("settings")));
-        Assert.Equal((0, "Set speed = 42\n"), Output(user.Robo("settings", "speed", "42")));
+        Assert.Equal((0, "No settings configured.\n"), user.Robo("settings").Stdout());
+        Assert.Equal((0, "Set speed = 42\n"), user.Robo("settings", "speed", "42").Stdout());
         user.Robo("settings", "beep", "TRUE");
         user.Robo("settings", "name", "robo one");
 
-        Assert.Equal((0, "42\n"), Output(user.Robo("settings", "speed")));
-        Assert.Equal((0, "Current settings:\n  beep: true\n  name: robo one\n  speed: 42\n"), Output(user.Robo("settings")));
+        Assert.Equal((0, "42\n"), user.Robo("settings", "speed").Stdout());
+        Assert.Equal((0, "Current settings:\n  beep: true\n  name: robo one\n  speed: 42\n"), user.Robo("settings").Stdout());
         var config = File.ReadAllText(Path.Combine(user.Home, ".config", "Robo", "config.json"));
         Assert.Contains("\"speed\": 42", config);
         Assert.Contains("\"beep\": true", config);
 
-        Assert.Equal((0, "Removed setting: speed\n"), Output(user.Robo("settings", "--remove", "speed")));
-        Assert.Equal((0, "Current settings:\n  beep: true\n  name: robo one\n"), Output(user.Robo("settings")));
+        Assert.Equal((0, "Removed setting: speed\n"), user.Robo("settings", "--remove", "speed").Stdout());
+        Assert.Equal((0, "Current settings:\n  beep: true\n  name: robo one\n"), user.Robo("settings").Stdout());
     }
 
     [Fact]
     public void SettingsErrorsForAMissingSettingOrName()
     {
-        Assert.Equal((1, "Setting 'speed' not found\n"), Error(user.Robo("settings", "speed")));
-        Assert.Equal((1, "Setting 'speed' not found\n"), Error(user.Robo("settings", "--remove", "speed")));
-        Assert.Equal((1, "Usage: robo settings --remove <name>\n"), Error(user.Robo("settings", "--remove")));
+        Assert.Equal((1, "Setting 'speed' not found\n"), user.Robo("settings", "speed").Stderr());
+        Assert.Equal((1, "Setting 'speed' not found\n"), user.Robo("settings", "--remove", "speed").Stderr());
+        Assert.Equal((1, "Usage: robo settings --remove <name>\n"), user.Robo("settings", "--remove").Stderr());
     }
 
     [Fact]
     public void HealthcheckNeedsAFocusedWindow()
     {
-        Assert.Equal((1, "cannotReadPosition\n"), Output(user.Robo("healthcheck")));
+        Assert.Equal((1, "cannotReadPosition\n"), user.Robo("healthcheck").Stdout());
         using var window = new Window();
-        Assert.Equal((0, "healthy\n"), Output(user.Robo("healthcheck")));
+        Assert.Equal((0, "healthy\n"), user.Robo("healthcheck").Stdout());
     }
 
     [Fact]
@@ -81,10 +81,7 @@ public class CommandLineTests : IDisposable
     public void KeysParseErrorsExitWithTheirCodeAndTypeNothing(string[] args, int code, string message)
     {
         using var window = new Window();
-        Assert.Equal((code, message + "\n"), Error(user.Robo(new[] { "keys" }.Concat(args).ToArray())));
+        Assert.Equal((code, message + "\n"), user.Robo(new[] { "keys" }.Concat(args).ToArray()).Stderr());
         Assert.Equal("", window.Typed);
     }
-
-    static (int, string) Output((int Code, string Out, string Err) r) => (r.Code, r.Out);
-    static (int, string) Error((int Code, string Out, string Err) r) => (r.Code, r.Err);
 }

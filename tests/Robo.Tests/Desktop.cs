@@ -66,6 +66,9 @@ static class Tool
         return (p.ExitCode, stdout.Result, stderr.Result);
     }
 
+    public static (int, string) Stdout(this (int Code, string Out, string Err) r) => (r.Code, r.Out);
+    public static (int, string) Stderr(this (int Code, string Out, string Err) r) => (r.Code, r.Err);
+
     public static string Run(string file, string args)
     {
         var r = Exec(file, args);
@@ -171,7 +174,7 @@ public sealed class Window : IDisposable
 
     public void Dispose()
     {
-        xev.Kill();
+        if (!xev.HasExited) xev.Kill();
         xev.WaitForExit();
     }
 }

@@ -103,8 +103,15 @@ public sealed class User : IDisposable
 
     public (int Code, string Out, string Err) Robo(params string[] args) => RoboWithInput(null, args);
 
-    public (int Code, string Out, string Err) RoboWithInput(string? input, params string[] args) =>
-        Tool.Exec("mono", Tool.Quote(RoboExe) + " " + string.Join(" ", args.Select(Tool.Quote)), input, Home, Bin);
+    /// <summary>
+    /// Mono's Windows Forms, not robo, prints "Could not set X locale modifiers" on some of its
+    /// starts on X; that line is dropped from stderr so that robo's own messages compare exactly.
+    /// </summary>
+    public (int Code, string Out, string Err) RoboWithInput(string? input, params string[] args)
+    {
+        var r = Tool.Exec("mono", Tool.Quote(RoboExe) + " " + string.Join(" ", args.Select(Tool.Quote)), input, Home, Bin);
+        return (r.Code, r.Out, r.Err.Replace("Could not set X locale modifiers\n", ""));
+    }
 
     /// <summary>Puts an executable shell script at a path under Bin.</summary>
     public void Script(string relativePath, string body)
@@ -148,7 +155,7 @@ public sealed class Window : IDisposable
             string log;
             lock (events) log = events.ToString();
             var text = new StringBuilder();
-            foreach (Match m in Regex.Matches(log, @"KeyPress event.*\n.*\n.*\n    XLookupString gives \d+ bytes: (?:\((\w+)\))?"))
+            foreach (Match m in Regex.Matches(log, @"KeyPress event.*\n.*\n.*\n(?:    XKeysymToKeycode.*\n)?    XLookupString gives \d+ bytes: (?:\((\w+)\))?"))
                 if (m.Groups[1].Success) text.Append((char)Convert.ToInt32(m.Groups[1].Value, 16));
             return text.ToString();
         }

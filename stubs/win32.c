@@ -278,7 +278,7 @@ BOOL GetPhysicalCursorPos(POINT *pt) { return GetCursorPos(pt); }
 
 static KeySym vk_keysym(uint16_t vk)
 {
-    if ((vk >= 0x30 && vk <= 0x39)) return XK_0 + (vk - 0x30);
+    if (vk >= 0x30 && vk <= 0x39) return XK_0 + (vk - 0x30);
     if (vk >= 0x41 && vk <= 0x5A) return XK_a + (vk - 0x41);
     if (vk >= 0x60 && vk <= 0x69) return XK_KP_0 + (vk - 0x60);
     if (vk >= 0x70 && vk <= 0x83) return XK_F1 + (vk - 0x70);

@@ -23,7 +23,7 @@ public class BrowserTests : IDisposable
     public void Dispose()
     {
         foreach (var key in Browsers) Registry.LocalMachine.DeleteSubKeyTree(Clients + key, false);
-        foreach (var scheme in new[] { "http", "https" }) Registry.CurrentUser.DeleteSubKeyTree(Associations + scheme, false);
+        foreach (var scheme in new[] { "http", "https" }) Registry.CurrentUser.DeleteSubKeyTree(Associations + scheme + @"\UserChoice", false);
         user.Dispose();
     }
 

@@ -58,13 +58,19 @@ static Display *display(void)
 
 static Window root(void) { return DefaultRootWindow(dpy); }
 
+/* The window's attributes; false when there is no display or no such window. */
+static BOOL attributes(HWND hwnd, XWindowAttributes *a)
+{
+    if (!display() || !hwnd) return 0;
+    x_error = 0;
+    return XGetWindowAttributes(dpy, (Window)hwnd, a) && !x_error;
+}
+
 /* Outer rectangle (border included) of a top-level window, in root coordinates. */
 static BOOL window_rect(HWND hwnd, RECT *r)
 {
     XWindowAttributes a;
-    if (!display() || !hwnd) return 0;
-    x_error = 0;
-    if (!XGetWindowAttributes(dpy, (Window)hwnd, &a) || x_error) return 0;
+    if (!attributes(hwnd, &a)) return 0;
     r->left = a.x;
     r->top = a.y;
     r->right = a.x + a.width + 2 * a.border_width;
@@ -146,9 +152,7 @@ BOOL SetWindowPos(HWND hwnd, HWND after, int x, int y, int cx, int cy, uint32_t 
 {
     XWindowAttributes a;
     (void)after;
-    if (!display() || !hwnd) return 0;
-    x_error = 0;
-    if (!XGetWindowAttributes(dpy, (Window)hwnd, &a) || x_error) return 0;
+    if (!attributes(hwnd, &a)) return 0;
     /* cx and cy count the border, as Windows' sizes count the frame. */
     int w = cx - 2 * a.border_width, h = cy - 2 * a.border_width;
     XMoveResizeWindow(dpy, (Window)hwnd, x, y, w > 0 ? w : 1, h > 0 ? h : 1);
@@ -162,9 +166,7 @@ BOOL IsIconic(HWND hwnd) { return display() && hwnd && wm_state(hwnd) == ICONIC_
 BOOL IsWindowVisible(HWND hwnd)
 {
     XWindowAttributes a;
-    if (!display() || !hwnd) return 0;
-    x_error = 0;
-    if (!XGetWindowAttributes(dpy, (Window)hwnd, &a) || x_error) return 0;
+    if (!attributes(hwnd, &a)) return 0;
     /* On Windows a minimized window stays visible. */
     return a.map_state != IsUnmapped || wm_state(hwnd) == ICONIC_STATE;
 }

@@ -36,25 +36,20 @@ public sealed class Desktop : IDisposable
 
 static class Tool
 {
-    public static Process Start(string file, string args, bool redirectInput = false) =>
-        Process.Start(new ProcessStartInfo(file, args)
-        {
-            UseShellExecute = false,
-            RedirectStandardInput = redirectInput,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
+    static ProcessStartInfo Info(string file, string args) => new(file, args)
+    {
+        UseShellExecute = false,
+        RedirectStandardInput = true,
+        RedirectStandardOutput = true,
+        RedirectStandardError = true,
+    };
+
+    public static Process Start(string file, string args) => Process.Start(Info(file, args))!;
 
     /// <summary>Runs a program to its end and gives its exit code and output.</summary>
     public static (int Code, string Out, string Err) Exec(string file, string args, string? input = null, string? home = null, string? path = null)
     {
-        var psi = new ProcessStartInfo(file, args)
-        {
-            UseShellExecute = false,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
+        var psi = Info(file, args);
         if (home != null) psi.EnvironmentVariables["HOME"] = home;
         if (path != null) psi.EnvironmentVariables["PATH"] = path + ":" + Environment.GetEnvironmentVariable("PATH");
         using var p = Process.Start(psi)!;
@@ -82,7 +77,7 @@ static class Tool
     /// <summary>Gives the X clipboard to xclip, which keeps it until another client takes it.</summary>
     public static void OwnClipboard(string text)
     {
-        using var p = Start("xclip", "-selection clipboard", redirectInput: true);
+        using var p = Start("xclip", "-selection clipboard");
         p.StandardInput.Write(text);
         p.StandardInput.Close();
         p.WaitForExit();

@@ -67,9 +67,9 @@ public class CommandLineTests : IDisposable
     public void KeysTypesTextAndModifierCombinationsIntoTheFocusedWindow()
     {
         using var window = new Window();
-        Assert.Equal(0, user.Robo("keys", "Hi{enter}{ctrl+a}").Code);
+        Assert.Equal(0, user.Robo("keys", "Hi x.org/a-b {leftbrace}c{rightbrace}{enter}{ctrl+a}").Code);
         // Enter gives "\r" and Ctrl+A the control character 1.
-        Assert.Equal("Hi\r\u0001", window.Typed);
+        Assert.Equal("Hi x.org/a-b {c}\r\u0001", window.Typed);
     }
 
     [Theory]

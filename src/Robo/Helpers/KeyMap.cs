@@ -35,6 +35,9 @@ internal static class KeyMap
         ["quote"] = 0xDE, ["apostrophe"] = 0xDE, ["singlequote"] = 0xDE, ["doublequote"] = 0xDE,
         ["comma"] = 0xBC, ["period"] = 0xBE, ["slash"] = 0xBF, ["grave"] = 0xC0,
         ["leftbrace"] = 0xDB, ["rightbrace"] = 0xDD,
+        // Unshifted punctuation under its own character, so the typist finds plain text
+        ["-"] = 0xBD, ["="] = 0xBB, ["["] = 0xDB, ["]"] = 0xDD, ["\\"] = 0xDC, [";"] = 0xBA,
+        ["'"] = 0xDE, [","] = 0xBC, ["."] = 0xBE, ["/"] = 0xBF, ["`"] = 0xC0,
         ["keypad0"] = 0x60, ["keypad1"] = 0x61, ["keypad2"] = 0x62, ["keypad3"] = 0x63, ["keypad4"] = 0x64,
         ["keypad5"] = 0x65, ["keypad6"] = 0x66, ["keypad7"] = 0x67, ["keypad8"] = 0x68, ["keypad9"] = 0x69,
         ["keypaddecimal"] = 0x6E, ["keypadmultiply"] = 0x6A, ["keypadplus"] = 0x6B,

@@ -17,14 +17,28 @@ public class DesktopCollection : ICollectionFixture<Desktop> { }
 /// </summary>
 public sealed class Desktop : IDisposable
 {
-    readonly Process xvfb = Tool.Start("Xvfb", "-displayfd 1 -nolisten tcp -screen 0 1280x800x24");
+    readonly string? previous = Environment.GetEnvironmentVariable("DISPLAY");
+    readonly Process xvfb;
 
-    public Desktop() => Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+    public Desktop() : this("-screen 0 1280x800x24") { }
+
+    Desktop(string screens)
+    {
+        xvfb = Tool.Start("Xvfb", "-displayfd 1 -nolisten tcp " + screens);
+        Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+    }
+
+    /// <summary>
+    /// Two 1280x800 screens through Xinerama (Xvfb puts both at 0,0), in use instead of the tests'
+    /// desktop until disposed.
+    /// </summary>
+    public static Desktop TwoScreens() => new("+xinerama -screen 0 1280x800x24 -screen 1 1280x800x24");
 
     public void Dispose()
     {
         xvfb.Kill();
         xvfb.WaitForExit();
+        Environment.SetEnvironmentVariable("DISPLAY", previous);
     }
 
     public static Point Mouse()

@@ -54,10 +54,27 @@ public class MoveTests : IDisposable
         Robo("move-app", "right");
         Assert.Equal(new Rectangle(490, 300, 300, 200), window.Frame); // original size, centred
         Robo("move-app", "right");
+        Assert.Equal(new Rectangle(0, 300, 1280, 200), window.Frame); // full width
+        Robo("move-app", "right");
         Assert.Equal(new Rectangle(980, 300, 300, 200), window.Frame); // aligned right
         Assert.Contains("\"window_xev\"", File.ReadAllText(user.StatePath));
         Robo("move-app", "left");
-        Assert.Equal(new Rectangle(490, 300, 300, 200), window.Frame);
+        Assert.Equal(new Rectangle(0, 300, 1280, 200), window.Frame);
+    }
+
+    [Fact]
+    public void MoveAppKeepsEverySavedLocationAmongItsOwnScreensSteps()
+    {
+        using var desktop = Desktop.TwoScreens();
+        using var window = new Window("300x200+450+100");
+        // Nine saved locations on the first screen, 50 px apart; the window stands on the eighth.
+        var saved = Enumerable.Range(0, 9).Select(j => new { frame = new { x = 100 + 50 * j, y = 100, width = 300, height = 200, screenIndex = 0 } });
+        var frame = new { x = 450, y = 100, width = 300, height = 200, screenIndex = 0 };
+        var state = new { appName = "xev", initialFrame = frame, currentFrame = frame, savedLocations = saved };
+        Directory.CreateDirectory(Path.GetDirectoryName(user.StatePath)!);
+        File.WriteAllText(user.StatePath, JsonSerializer.Serialize(new { values = new { window_xev = JsonSerializer.Serialize(state) } }));
+        Robo("move-app", "right");
+        Assert.Equal(new Rectangle(500, 100, 300, 200), window.Frame);
     }
 
     [Fact]

@@ -36,8 +36,8 @@ internal static class MoveApp
         // tracked window that is minimized.
         if (foregroundWindow == IntPtr.Zero || NativeMethods.IsIconic(foregroundWindow))
         {
-            // Falls back to the first visible minimized window whose process name matches a stored
-            // state key.
+            // Falls back to the first visible minimized window whose app display name matches a
+            // stored state key.
             var (trackedWindow, _) = FindMinimizedTrackedWindow();
             if (trackedWindow == IntPtr.Zero)
             {
@@ -473,10 +473,9 @@ internal static class MoveApp
             {
                 NativeMethods.GetWindowThreadProcessId(hwnd, out uint pid);
                 var process = Process.GetProcessById((int)pid);
-                string name = process.ProcessName.ToLowerInvariant();
+                // The keys were built from the display name, so it is normalised the same way.
+                string name = GetAppDisplayName(hwnd).Replace('_', ' ').ToLowerInvariant();
 
-                // The match is against the process name, not the display name the keys were built
-                // from, so a window is found only when the two agree apart from case.
                 if (trackedKeys.Contains(name))
                 {
                     found = hwnd;

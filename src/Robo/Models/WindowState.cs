@@ -138,22 +138,26 @@ internal class WindowState
         {
             // Index 0 is always the primary screen, because GetOrderedScreens puts it first.
             bool primary = i == 0;
-            // Screen i uses sort keys from i*10, so steps group by screen in the order left,
-            // original, right, then saved.
-            int base_ = i * 10;
+            // Screen i uses sort keys from i*(10 + saved count), so steps group by screen in the
+            // order left, original, full width, right, then saved, and no saved key reaches the
+            // next screen's range.
+            int base_ = i * (10 + SavedLocations.Count);
 
             if (filters.AlignLeftOnScreen(primary))
                 steps.Add(new() { Type = WindowStep.StepType.AlignLeft, ScreenIndex = i, SortOrder = base_ });
 
             steps.Add(new() { Type = WindowStep.StepType.Original, ScreenIndex = i, SortOrder = base_ + 1 });
 
+            if (filters.FullWidthOnScreen(primary))
+                steps.Add(new() { Type = WindowStep.StepType.FullWidth, ScreenIndex = i, SortOrder = base_ + 2 });
+
             if (filters.AlignRightOnScreen(primary))
-                steps.Add(new() { Type = WindowStep.StepType.AlignRight, ScreenIndex = i, SortOrder = base_ + 2 });
+                steps.Add(new() { Type = WindowStep.StepType.AlignRight, ScreenIndex = i, SortOrder = base_ + 3 });
 
             for (int j = 0; j < SavedLocations.Count; j++)
             {
                 if (SavedLocations[j].Frame.ScreenIndex == i)
-                    steps.Add(new() { Type = WindowStep.StepType.Saved, SavedIndex = j, ScreenIndex = i, SortOrder = base_ + 3 + j });
+                    steps.Add(new() { Type = WindowStep.StepType.Saved, SavedIndex = j, ScreenIndex = i, SortOrder = base_ + 4 + j });
             }
         }
 

@@ -35,7 +35,8 @@ public class ClipboardTests : IDisposable
     [Fact]
     public void GrabThenPasteTypesTheClipboardWithNewlinesAsEnter()
     {
-        Tool.OwnClipboard("ab\nCd");
+        // A {paste} inside the buffer is not replayed, so the buffer is typed once.
+        Tool.OwnClipboard("ab\nCd{paste}");
         using var window = new Window();
         Assert.Equal(0, user.Robo("keys", "{grab}{paste}").Code);
         Assert.Equal("ab\rCd", window.Typed);

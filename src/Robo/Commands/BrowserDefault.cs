@@ -133,10 +133,12 @@ static class BrowserDefault
                 if (bundleKey is null) continue;
 
                 string displayName = bundleKey.GetValue("") as string ?? subKeyName;
-                string exeRaw = (bundleKey.OpenSubKey(@"shell\open\command")?.GetValue("") as string ?? "")
+                using var commandKey = bundleKey.OpenSubKey(@"shell\open\command");
+                string exeRaw = (commandKey?.GetValue("") as string ?? "")
                     .Trim('"', ' ');
 
-                string progId = bundleKey.OpenSubKey(@"Capabilities\URLAssociations")?.GetValue("http") as string
+                using var urlKey = bundleKey.OpenSubKey(@"Capabilities\URLAssociations");
+                string progId = urlKey?.GetValue("http") as string
                                ?? subKeyName;
 
                 if (!string.IsNullOrWhiteSpace(exeRaw))

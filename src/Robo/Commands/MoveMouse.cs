@@ -67,8 +67,9 @@ internal static class MoveMouse
     {
         var screens = ScreenHelper.GetOrderedScreens();
 
-        // The index wraps by the screen count, so with 2 screens, screen 3 selects entry 1.
-        var screen = screens[screenNumber % screens.Length];
+        // The index wraps by the screen count, so with 2 screens, screen 3 selects entry 1 and
+        // screen -1 entry 1.
+        var screen = screens[(screenNumber % screens.Length + screens.Length) % screens.Length];
 
         int x = toHome
             ? screen.Bounds.Left + 10

@@ -5,6 +5,7 @@ static class Prompt
 {
   public static string Ask(IWin32Window owner, string title, string label, string value)
   {
+    using (Font font = new Font("Segoe UI", 10))
     using (Form f = new Form())
     {
       float dpi;
@@ -17,7 +18,7 @@ static class Prompt
       f.ShowInTaskbar = false;
       f.BackColor = Face.BG;
       f.ForeColor = Face.DIM;
-      f.Font = new Font("Segoe UI", 10);
+      f.Font = font;
       // Sizes are written for 96 DPI and scaled, so 340 becomes 425 at 120 DPI.
       f.ClientSize = new Size((int)(340 * dpi), (int)(110 * dpi));
 

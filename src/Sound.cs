@@ -85,8 +85,8 @@ sealed class Sound
       waveInPrepareHeader(dev, hdrs[i], HDR);
       waveInAddBuffer(dev, hdrs[i], HDR);
     }
-    // If start fails the thread skips its loop and goes straight to cleanup.
-    if (waveInStart(dev) != 0) { recording = false; }
+    // If start fails the thread skips its loop and goes straight to cleanup, and the mic is off.
+    if (waveInStart(dev) != 0) { recording = false; inDev = IntPtr.Zero; }
     recThread = new Thread(delegate ()
     {
       short[] tmp = new short[BUF / 2];
@@ -123,7 +123,7 @@ sealed class Sound
       waveInClose(dev);
     });
     recThread.IsBackground = true; recThread.Name = "robo-mic"; recThread.Start();
-    return true;
+    return MicOn;
   }
 
   public bool MicOn { get { return inDev != IntPtr.Zero; } }

@@ -66,7 +66,7 @@ public class MoveTests : IDisposable
     public void MoveAppKeepsEverySavedLocationAmongItsOwnScreensSteps()
     {
         using var desktop = Desktop.TwoScreens();
-        using var window = new Window("300x200+450+100");
+        using var onTwoScreens = new Window("300x200+450+100");
         // Nine saved locations on the first screen, 50 px apart; the window stands on the eighth.
         var saved = Enumerable.Range(0, 9).Select(j => new { frame = new { x = 100 + 50 * j, y = 100, width = 300, height = 200, screenIndex = 0 } });
         var frame = new { x = 450, y = 100, width = 300, height = 200, screenIndex = 0 };
@@ -74,7 +74,7 @@ public class MoveTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(user.StatePath)!);
         File.WriteAllText(user.StatePath, JsonSerializer.Serialize(new { values = new { window_xev = JsonSerializer.Serialize(state) } }));
         Robo("move-app", "right");
-        Assert.Equal(new Rectangle(500, 100, 300, 200), window.Frame);
+        Assert.Equal(new Rectangle(500, 100, 300, 200), onTwoScreens.Frame);
     }
 
     [Fact]

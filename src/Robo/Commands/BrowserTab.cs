@@ -108,7 +108,7 @@ static class BrowserTab
     private static bool TitleMatchesAny(string title, string[] patterns)
     {
         // An empty or blank segment would match every title, so it matches none.
-        return patterns.Any(p => p.Trim().Length > 0 && title.Contains(p.Trim(), StringComparison.OrdinalIgnoreCase));
+        return patterns.Any(p => !string.IsNullOrWhiteSpace(p) && title.Contains(p.Trim(), StringComparison.OrdinalIgnoreCase));
     }
 
     private static void OpenUrl(string url)

@@ -134,7 +134,7 @@ static class BrowserTab
             attached = true;
         }
         NativeMethods.BringWindowToTop(hwnd);
-        NativeMethods.ShowWindow(hwnd, 9); // SW_RESTORE
+        NativeMethods.ShowWindow(hwnd, NativeMethods.SW_RESTORE);
         NativeMethods.SetForegroundWindow(hwnd);
         if (attached) NativeMethods.AttachThreadInput(appThread, foreThread, false);
     }

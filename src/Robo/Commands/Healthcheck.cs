@@ -19,8 +19,7 @@ static class Healthcheck
             Environment.Exit(1);
         }
 
-        bool ok = KeyMap.Keys.ContainsKey("a");
-        if (!ok) { Console.WriteLine("cannotMoveMouse"); Environment.Exit(1); }
+        if (!KeyMap.Keys.ContainsKey("a")) { Console.WriteLine("cannotMoveMouse"); Environment.Exit(1); }
 
         Console.WriteLine("healthy");
     }

@@ -359,7 +359,7 @@ internal static class TextTransforms
 
         // 5. Multi-line text — tidy it up via sortUnique. The user typically
         //    copies a list and wants it deduped.
-        if (trimmed.Count(c => c == '\n') + 1 > 1)
+        if (trimmed.Contains('\n'))
         {
             return "lines.sortUnique";
         }

@@ -22,6 +22,13 @@ public class MoveTests : IDisposable
 
     (int Code, string Out, string Err) Robo(params string[] args) => user.Robo(args);
 
+    /// <summary>Writes state.json as robo keeps it, with the given state as the xev window's.</summary>
+    void StoreXevState(object state)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(user.StatePath)!);
+        File.WriteAllText(user.StatePath, JsonSerializer.Serialize(new { values = new { window_xev = JsonSerializer.Serialize(state) } }));
+    }
+
     [Fact]
     public void MoveMouseGoesToTheFocusedWindowsCentreOrHomePoint()
     {
@@ -71,8 +78,7 @@ public class MoveTests : IDisposable
         var saved = Enumerable.Range(0, 9).Select(j => new { frame = new { x = 100 + 50 * j, y = 100, width = 300, height = 200, screenIndex = 0 } });
         var frame = new { x = 450, y = 100, width = 300, height = 200, screenIndex = 0 };
         var state = new { appName = "xev", initialFrame = frame, currentFrame = frame, savedLocations = saved };
-        Directory.CreateDirectory(Path.GetDirectoryName(user.StatePath)!);
-        File.WriteAllText(user.StatePath, JsonSerializer.Serialize(new { values = new { window_xev = JsonSerializer.Serialize(state) } }));
+        StoreXevState(state);
         Robo("move-app", "right");
         Assert.Equal(new Rectangle(500, 100, 300, 200), onTwoScreens.Frame);
     }
@@ -133,8 +139,7 @@ public class MoveTests : IDisposable
     {
         var frame = new { x = 50, y = 60, width = 300, height = 200, screenIndex = 0 };
         var state = new { appName = "xev", initialFrame = frame, currentFrame = frame, homeFrame = new { x = 100, y = 150, width = 300, height = 200, screenIndex = 0 } };
-        Directory.CreateDirectory(Path.GetDirectoryName(user.StatePath)!);
-        File.WriteAllText(user.StatePath, JsonSerializer.Serialize(new { values = new { window_xev = JsonSerializer.Serialize(state) } }));
+        StoreXevState(state);
         // From "aligned left" (the nearest step), left wraps to the last step: the saved location.
         Robo("move-app", "left");
         Assert.Equal(new Rectangle(100, 150, 300, 200), window.Frame);
